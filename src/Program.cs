@@ -165,6 +165,7 @@ namespace NorreTix
             if (s.CaptionPos < 1 || s.CaptionPos > 6) return;
             List<string> lines = new List<string>();
             List<Font> fonts = new List<Font>();
+            lock (TextGate)
             try
             {
                 if (s.ShowName) { lines.Add(f.Info.FileName); fonts.Add(PixelFont(s.NameFontSize, FontStyle.Bold)); }
@@ -195,6 +196,7 @@ namespace NorreTix
         {
             rect = Rectangle.Empty;
             int margin = screen.Height / 20;
+            lock (TextGate)
             using (Font font = PixelFont(Math.Max(12, screen.Height / 20), FontStyle.Bold))
             {
                 Bitmap b = TextPanel(new string[] { text }, new Font[] { font }, StringAlignment.Center,
@@ -217,6 +219,7 @@ namespace NorreTix
         public static Bitmap MessageBitmap(string text, Size screen, out Rectangle rect)
         {
             string[] lines = text.Split('\n');
+            lock (TextGate)
             using (Font font = PixelFont(Math.Max(12, screen.Height / 30), FontStyle.Regular))
             {
                 Font[] fonts = new Font[lines.Length];
@@ -226,6 +229,10 @@ namespace NorreTix
                 return b;
             }
         }
+
+        // Text is drawn by one thread at a time: every window builds its frames on a thread of its
+        // own, and libgdiplus (System.Drawing off Windows) crashes on text measured at once on two.
+        static readonly object TextGate = new object();
 
         static Font PixelFont(int size, FontStyle style) { return new Font("Segoe UI", Math.Max(1, size), style, GraphicsUnit.Pixel); }
 
