@@ -66,8 +66,6 @@ namespace NorreTix.Tests
                 }
         }
 
-        static Color At(Bitmap b, int x, int y) { return b.GetPixel(x, y); }
-
         static bool Near(Color c, Color want) { return Math.Abs(c.R - want.R) + Math.Abs(c.G - want.G) + Math.Abs(c.B - want.B) < 60; }
 
         [Fact]
@@ -83,9 +81,9 @@ namespace NorreTix.Tests
             using (Bitmap b = new Bitmap(png))
             {
                 Assert.Equal(new Size(900, 300), b.Size);
-                Assert.True(Near(At(b, 100, 150), Color.Red));
-                Assert.True(Near(At(b, 450, 150), Color.Lime));
-                Assert.True(Near(At(b, 800, 150), Color.Blue));
+                Assert.True(Near(b.GetPixel(100, 150), Color.Red));
+                Assert.True(Near(b.GetPixel(450, 150), Color.Lime));
+                Assert.True(Near(b.GetPixel(800, 150), Color.Blue));
             }
             Assert.Equal(3, DevModes.Render(new[] { "/render", Path.Combine(dir, "4.jpg"), png, "900", "300" }));
         }
@@ -104,8 +102,8 @@ namespace NorreTix.Tests
             using (Bitmap b = PhotoDecoder.ToBitmap(p))
             {
                 Assert.Equal(new Size(40, 80), b.Size);
-                Assert.True(Near(At(b, 20, 10), Color.Red));
-                Assert.True(Near(At(b, 20, 70), Color.Blue));
+                Assert.True(Near(b.GetPixel(20, 10), Color.Red));
+                Assert.True(Near(b.GetPixel(20, 70), Color.Blue));
             }
         }
 
