@@ -376,8 +376,8 @@ namespace NorreTix {
 					// Guards against busy-looping when presentation returns almost immediately.
 					if (drawnAt - lastDrawn < 2) Thread.Sleep(8);
 
-					// Watchdog for the Ken Burns zoom: slow frame-to-frame times trip it.
-					if (motion && prev == null && lastDrawn > 0 && drawnAt - lastDrawn < 1000) {
+					// Watchdog for the Ken Burns zoom: slow gaps between animated frames trip it.
+					if (motion && animating && prev == null && lastDrawn > 0 && drawnAt - lastDrawn < 1000) {
 						calibrating += drawnAt - lastDrawn;
 						if (++calibN >= 60) {
 							// An average gap over 45 ms (below about 22 fps) switches the
