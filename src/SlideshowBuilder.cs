@@ -258,6 +258,7 @@ namespace NorreTix
         private readonly Timer reconcile = new Timer();
         private readonly Timer keyboard = new Timer();
         private int keyboardTries;
+        private int keyboardWaits;
         /// <summary>
         /// This seed feeds the library's Random and, incremented, every window's Random. Each
         /// window gets ++seed * 100003 so windows created in the same tick still play different
@@ -336,10 +337,10 @@ namespace NorreTix
 
         public void KeyboardLost()
         {
-            // A check already running is left alone, so repeated losses do not reset its counter.
+            // A check already running is left alone, so repeated losses do not reset its counters.
             if (exiting || keyboard.Enabled)
                 return;
-            keyboardTries = 0;
+            keyboardTries = keyboardWaits = 0;
             keyboard.Start();
         }
 
@@ -352,7 +353,7 @@ namespace NorreTix
             // No foreground window at all: keep waiting, and give up after a hundred checks.
             if (fg == IntPtr.Zero && !exiting)
             {
-                if (++keyboardTries > 100)
+                if (++keyboardWaits > 100)
                     keyboard.Stop();
             }
             else if (exiting || windows.Count == 0 || procid == Process.GetCurrentProcess().Id)
