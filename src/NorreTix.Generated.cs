@@ -16,18 +16,20 @@ namespace NorreTix
     {
         [DllImport("kernel32.dll")] static extern bool AttachConsole(int processId);
 
-        // Writes to the named file, or else to the parent console.
-        static void Emit(string text, string outFile)
+        // Writes to the named file, or else to the parent console. A file that cannot be written
+        // puts the error and the text on the console, and the answer is false.
+        static bool Emit(string text, string outFile)
         {
             if (!String.IsNullOrEmpty(outFile))
             {
-                try { File.WriteAllText(outFile, text + Environment.NewLine); } catch { }
-                return;
+                try { File.WriteAllText(outFile, text + Environment.NewLine); return true; }
+                catch (Exception e) { text = "error: " + e.Message + Environment.NewLine + text; }
             }
             // Attaches to the parent's console only when output is not redirected, so piped output
             // still works.
             try { if (!Console.IsOutputRedirected) AttachConsole(-1); } catch { }
             try { Console.Out.WriteLine(text); Console.Out.Flush(); } catch { }
+            return String.IsNullOrEmpty(outFile);
         }
 
         static string JsonString(string s)
@@ -40,7 +42,7 @@ namespace NorreTix
         //
         // Checks a key and emits one small JSON object: edition, serial, the issue date
         // and the normalized key. A last argument that looks like a path names the
-        // output file.
+        // output file; one that cannot be written makes the exit code 4.
         public static int Verify(string[] args)
         {
             List<string> lin = new List<string>();
@@ -59,17 +61,17 @@ namespace NorreTix
             LicenseInfo li = Licensing.Parse(text);
             if (li == null)
             {
-                Emit("{\"valid\":false}", outFile);
+                if (!Emit("{\"valid\":false}", outFile)) return 4;
                 return 1;
             }
-            Emit(
+            if (!Emit(
                 "{\"valid\":true,"
                 + "\"edition\":" + li.Edition + ","
                 + "\"editionName\":" + JsonString(li.EditionName) + ","
                 + "\"serial\":" + li.Serial + ","
                 + "\"issued\":" + JsonString(li.Issued.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)) + ","
                 + "\"key\":" + JsonString(li.Key) + "}",
-                outFile);
+                outFile)) return 4;
             return 0;
         }
 

@@ -17,6 +17,8 @@ namespace NorreTix.Tests
             string outFile = Path.Combine(Helpers.TempDir(), "v.json");
             Assert.Equal(1, DevModes.Verify(new[] { "/verify", "CSLS-AAAA-BBBB", "CCCC", outFile }));
             Assert.Equal("{\"valid\":false}", File.ReadAllText(outFile).Trim());
+            // An output file that cannot be written is a failure, not the usual answer.
+            Assert.Equal(4, DevModes.Verify(new[] { "/verify", "CSLS-AAAA-BBBB", "CCCC", Path.Combine(outFile, "missing", "v.json") }));
         }
 
         // 116 base32 characters carrying 72 bytes whose first (the version) is given.
